@@ -273,7 +273,7 @@ namespace PlayEngine
                                             voiceWaitFlag.Set(); 
                                         };
                                     }
-                                    EngineConnect[((string)listd["Engine1"]) + "_64/" + ((string)listd["Engine2"])] = oSpeech;
+                                    EngineConnect[((string)listd["Engine1"]) + "/" + ((string)listd["Engine2"])] = oSpeech;
                                 }
                                 oSpeechString = oSp[0];
                                 oSpeechStringA = oSp[1];
@@ -386,7 +386,7 @@ namespace PlayEngine
                                             System.Console.WriteLine("CoeFont独自設定開始：");
 
                                             (oSpeech as CoeFontController).SetKuten((float)((double)VoiceParam["Kuten"]));
-                                            (oSpeech as CoeFontController).SetKuten((float)((double)VoiceParam["Toten"]));
+                                            (oSpeech as CoeFontController).SetToten((float)((double)VoiceParam["Toten"]));
                                             (oSpeech as CoeFontController).SetAccessKey((string)VoiceParam["SA"]);
                                             (oSpeech as CoeFontController).SetAccessSecretKey(YukarinetteDist((string)VoiceParam["SK"], "KEY_PLACEHOLDER"));
                                             (oSpeech as CoeFontController).SetfontID((string)VoiceParam["Voice"]);

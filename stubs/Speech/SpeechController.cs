@@ -148,6 +148,7 @@ namespace Speech
     public sealed class CoeFontController : SpeechController
     {
         public void SetKuten(float value) { Set("Kuten", value); }
+        public void SetToten(float value) { Set("Toten", value); }
         public void SetAccessKey(string value) { Set("AccessKey", value); }
         public void SetAccessSecretKey(string value) { Set("AccessSecretKey", value); }
         public void SetfontID(string value) { Set("FontID", value); }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using Xunit;
 
@@ -29,8 +30,13 @@ namespace PlayEngine.Tests
         private Started StartPlayEngine(string argument)
         {
             Started playEngine = Start(Started.PlayEngine(argument));
-            playEngine.WaitFor("通信チャネル");
+            playEngine.WaitFor("発話待ちに登録：");
             return playEngine;
+        }
+
+        private static void Play(string file)
+        {
+            Started.Call("/api/play?file=" + Uri.EscapeDataString(file));
         }
 
         // Writes an instruction file as the plug-in does; settings replace the defaults.
@@ -57,6 +63,32 @@ namespace PlayEngine.Tests
             Assert.Equal("[Speech] VOICEVOX/ずんだもん 発話：おはよう [Volume=0.8, Speed=1.2, Pitch=0.9, PitchRange=1.1, PrePhoneme=0.2, PostPhoneme=0.3]",
                 playEngine.WaitFor("発話：おはよう"));
             Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void SwitchingBackToAVoiceReusesItsEngine()
+        {
+            Started playEngine = StartPlayEngine(Instruction("ずんだもん", "VOICEVOX", "一"));
+            Play(Instruction("つくよみちゃん", "COEIROINK", "二"));
+            Play(Instruction("ずんだもん", "VOICEVOX", "三"));
+            Play("quit");
+            playEngine.WaitFor("発話：三");
+            playEngine.WaitFor("エンジンの開放を実施");
+            Assert.Single(playEngine.Output, line => line.Contains("VOICEVOXに接続します"));
+            Assert.Equal(2, playEngine.Output.Count(line => line.Contains("を解放しました")));
+        }
+
+        [Fact]
+        public void CoeFontGetsItsPausesKeysAndFont()
+        {
+            Dictionary<string, object> voiceParam = new Dictionary<string, object>
+            {
+                // SK: "secret-key" as the plug-in encodes it (YukarinetteEnc)
+                ["Kuten"] = 0.5, ["Toten"] = 0.2, ["SA"] = "access-key", ["SK"] = "056032058045053056108040032049", ["Voice"] = "font-id",
+            };
+            Started playEngine = StartPlayEngine(Instruction("アリアル", "CoeFont", "テスト", ("VoiceParam", voiceParam)));
+            Assert.EndsWith("Kuten=0.5, Toten=0.2, AccessKey=access-key, AccessSecretKey=secret-key, FontID=font-id]",
+                playEngine.WaitFor("発話：テスト"));
         }
 
         public void Dispose()
