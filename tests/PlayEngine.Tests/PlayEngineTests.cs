@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Text.Json;
 using Xunit;
 
@@ -89,6 +91,80 @@ namespace PlayEngine.Tests
             Started playEngine = StartPlayEngine(Instruction("アリアル", "CoeFont", "テスト", ("VoiceParam", voiceParam)));
             Assert.EndsWith("Kuten=0.5, Toten=0.2, AccessKey=access-key, AccessSecretKey=secret-key, FontID=font-id]",
                 playEngine.WaitFor("発話：テスト"));
+        }
+
+        [Fact]
+        public void CeVIOGetsItsOwnSettingsAndNoSettingsKeepsTheEngineValues()
+        {
+            Dictionary<string, object> voiceParam = new Dictionary<string, object> { ["Name"] = "すずきつづみ", ["元気"] = 80, ["怒り"] = 20 };
+            Started playEngine = StartPlayEngine(Instruction("すずきつづみ", "CeVIO", "設定",
+                ("Speed", 1.5), ("Pitch", 1.2), ("Quality", 0.7), ("VoiceParam", voiceParam)));
+            string settings = "[Volume=1, Speed=1.5, Pitch=2.2, PitchRange=1, VoiceQuality=0.7, 元気=80, 怒り=20]";
+            Assert.Equal("[Speech] CeVIO_64/すずきつづみ 発話：設定 " + settings, playEngine.WaitFor("発話：設定"));
+            Play(Instruction("すずきつづみ", "CeVIO", "そのまま", ("NoSettings", true), ("Speed", 0.5)));
+            Assert.EndsWith(settings, playEngine.WaitFor("発話：そのまま"));
+        }
+
+        [Fact]
+        public void AnEngineThatIsNotInstalledIsReportedAndItsFileDeleted()
+        {
+            string file = Instruction("いない声", "VOICEVOX", "無理");
+            Started playEngine = StartPlayEngine(file);
+            playEngine.WaitFor("VOICEVOXを初期化できません。");
+            playEngine.WaitFor("・ずんだもん/VOICEVOX");
+            playEngine.WaitFor("1発話処理を終了。");
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void ASecondStartOrAnyClientHandsItsFileToTheRunningOne()
+        {
+            Started playEngine = StartPlayEngine(Instruction("ずんだもん", "VOICEVOX", "最初"));
+            Started second = Start(Started.PlayEngine(Instruction("ずんだもん", "VOICEVOX", "二度目の起動")));
+            Assert.Equal(0, second.ExitCode());
+            playEngine.WaitFor("発話：二度目の起動");
+            Play(Instruction("ずんだもん", "VOICEVOX", "チャネルから"));
+            playEngine.WaitFor("発話：チャネルから");
+        }
+
+        [Fact]
+        public void ClearDeletesTheQueuedFilesUnspoken()
+        {
+            Started playEngine = StartPlayEngine(Instruction("ずんだもん", "VOICEVOX", "これは長めの文章なので話し終えるまでに二秒以上かかります"));
+            playEngine.WaitFor("発話：これは長め");
+            string[] queued = { Instruction("ずんだもん", "VOICEVOX", "消える一"), Instruction("ずんだもん", "VOICEVOX", "消える二") };
+            foreach (string file in queued) Play(file);
+            Started.Call("/api/clear");
+            Play("quit");
+            playEngine.WaitFor("エンジンの開放を実施");
+            Assert.DoesNotContain(playEngine.Output, line => line.Contains("消える"));
+            Assert.All(queued, file => Assert.False(File.Exists(file)));
+        }
+
+        [Fact]
+        public void QuitFromASecondStartReleasesTheEnginesAndEnds()
+        {
+            Started playEngine = StartPlayEngine(Instruction("ずんだもん", "VOICEVOX", "終わり"));
+            playEngine.WaitFor("発話：終わり");
+            Start(Started.PlayEngine("quit"));
+            playEngine.WaitFor("[Speech] VOICEVOX/ずんだもん を解放しました");
+            Assert.Equal(0, playEngine.ExitCode());
+        }
+
+        [Fact]
+        public void AnyOtherPathAnswersInternalError()
+        {
+            StartPlayEngine("");
+            HttpResponseMessage response = Started.Call("/index.html");
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal("500 - Internal Error.", response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void WithoutAHostItEndsWithExitCodeOne()
+        {
+            host.Dispose();
+            Assert.Equal(1, StartPlayEngine("").ExitCode());
         }
 
         public void Dispose()
