@@ -56,6 +56,8 @@ namespace PlayEngine
         private static BlockingCollection<string> FileList = new BlockingCollection<string>();
 
         private static bool stopThread = false;
+        // 指示ファイルは起動時の指示ファイルと同じフォルダにあるものだけを受け付ける
+        private static string InstructionFolder = null;
         private static ManualResetEvent voiceWaitFlag = new ManualResetEvent(true);
         private static ManualResetEvent voiceThread = new ManualResetEvent(false);
 
@@ -135,6 +137,8 @@ namespace PlayEngine
 
             System.Console.WriteLine($"他に起動している物がないのでメイン起動します。");
 
+
+            if (System.IO.File.Exists(getoneM)) InstructionFolder = Path.GetDirectoryName(Path.GetFullPath(getoneM));
 
             // Keepalive webport start
             InnerWebService_Start();
@@ -643,6 +647,13 @@ namespace PlayEngine
                     response.ContentType.Value = "text/html; charset=utf-8";
                     StreamWriter stream = new StreamWriter(response.Body) { AutoFlush = true };
                     var query = HttpUtility.ParseQueryString(request.Uri.Query.ToString());
+                    if (query["file"] != "quit" && !InInstructionFolder(query["file"]))
+                    {
+                        System.Console.WriteLine("[ERROR] 指示ファイルのフォルダの外なので受け付けません：" + query["file"]);
+                        response.Status = HttpStatusCode.Forbidden;
+                        stream.Write("forbidden");
+                        return;
+                    }
                     try
                     {
                         System.Console.WriteLine("着信しました。");
@@ -705,6 +716,18 @@ namespace PlayEngine
             catch { /*ignore*/ }
         }
 
+
+        private static bool InInstructionFolder(string file)
+        {
+            try
+            {
+                return InstructionFolder != null && Path.GetDirectoryName(Path.GetFullPath(file)) == InstructionFolder;
+            }
+            catch
+            {
+                return false;
+            }
+        }
 
         public void Dispose()
         {

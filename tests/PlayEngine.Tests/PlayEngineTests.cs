@@ -123,8 +123,14 @@ namespace PlayEngine.Tests
             Started second = Start(Started.PlayEngine(Instruction("ずんだもん", "VOICEVOX", "二度目の起動")));
             Assert.Equal(0, second.ExitCode());
             playEngine.WaitFor("発話：二度目の起動");
+            // A file outside the folder of the start's file is refused, neither spoken nor deleted.
+            string outside = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "other")).FullName, "outside.json");
+            File.Move(Instruction("ずんだもん", "VOICEVOX", "外の文書"), outside);
+            Assert.Equal(HttpStatusCode.Forbidden, Started.Call("/api/play?file=" + Uri.EscapeDataString(outside)).StatusCode);
             Play(Instruction("ずんだもん", "VOICEVOX", "チャネルから"));
             playEngine.WaitFor("発話：チャネルから");
+            Assert.DoesNotContain(playEngine.Output, line => line.Contains("発話：外の文書"));
+            Assert.True(File.Exists(outside));
         }
 
         [Fact]
