@@ -161,7 +161,7 @@ namespace PlayEngine
             try
             {
                 // 起動された瞬間に指示があれば、それを発話する。
-                FileList.TryAdd(getoneM, -1);
+                FileList.TryAdd(getoneM, Timeout.Infinite);
 
                 System.Console.WriteLine("発話待ちに登録：" + getoneM);
 
@@ -187,7 +187,7 @@ namespace PlayEngine
                 string getone = (args.Length > 0) ? args[0] : "";
                 if (!string.IsNullOrEmpty(getone))
                 {
-                    FileList.TryAdd(getone, -1);
+                    FileList.TryAdd(getone, Timeout.Infinite);
                 }
 
                 while (!stopThread)
@@ -208,7 +208,7 @@ namespace PlayEngine
                         // データが入ったら発話する・・・
                         // スレッドに渡されてここまで来たのなら、それは発話が必要な指示である。
 
-                        FileList.TryTake(out getoneM, -1);
+                        FileList.TryTake(out getoneM, Timeout.Infinite);
 
                         #region 終了
 
@@ -657,7 +657,7 @@ namespace PlayEngine
                     try
                     {
                         System.Console.WriteLine("着信しました。");
-                        FileList.TryAdd(query["file"], -1);
+                        FileList.TryAdd(query["file"], Timeout.Infinite);
                         voiceThread.Set();
                     }
                     catch (Exception ex)
@@ -681,7 +681,7 @@ namespace PlayEngine
                         while (FileList.Count > 0)
                         {
                             string textInQ = "";
-                            FileList.TryTake(out textInQ, -1);
+                            FileList.TryTake(out textInQ, Timeout.Infinite);
                             System.Console.WriteLine("発話キューのクリアを実施");
                             if (System.IO.File.Exists(textInQ))
                             {
