@@ -257,9 +257,9 @@ namespace PlayEngine
                             if (oSpeech == null || oSp[0] != oSpeechString || oSp[1] != oSpeechStringA)
                             {
                                 System.Console.WriteLine($"エンジンの切り替えを行います {oSp[0]}/{oSp[1]}");
-                                if (EngineConnect.ContainsKey(((string)listd["Engine1"]) + "/" + ((string)listd["Engine2"])))
+                                if (EngineConnect.ContainsKey(oSp[1] + "/" + oSp[0]))
                                 {
-                                    oSpeech = EngineConnect[((string)listd["Engine1"]) + "/" + ((string)listd["Engine2"])];
+                                    oSpeech = EngineConnect[oSp[1] + "/" + oSp[0]];
                                 }
                                 else
                                 {
@@ -277,7 +277,7 @@ namespace PlayEngine
                                             voiceWaitFlag.Set(); 
                                         };
                                     }
-                                    EngineConnect[((string)listd["Engine1"]) + "/" + ((string)listd["Engine2"])] = oSpeech;
+                                    EngineConnect[oSp[1] + "/" + oSp[0]] = oSpeech;
                                 }
                                 oSpeechString = oSp[0];
                                 oSpeechStringA = oSp[1];
@@ -334,29 +334,27 @@ namespace PlayEngine
                                     {
                                         try { if (oSpeech != null) oSpeech.SetPitch((OnPt + 1F)); } catch { }
                                         // CeVIOの独自パラメータ
-                                        (oSpeech as CeVIOAIController).SetVoiceQuality(OnV2 / 1F);
+                                        (oSpeech as CeVIOAIController).SetVoiceQuality(OnV2);
 
                                     }
                                     if (oSpeech.GetType() == typeof(CeVIOController))
                                     {
                                         try { if (oSpeech != null) oSpeech.SetPitch((OnPt + 1F)); } catch { }
                                         // CeVIOの独自パラメータ
-                                        (oSpeech as CeVIOController).SetVoiceQuality(OnV2 / 1F);
+                                        (oSpeech as CeVIOController).SetVoiceQuality(OnV2);
 
                                     }
                                     if (oSpeech.GetType() == typeof(CeVIO64Controller))
                                     {
                                         try { if (oSpeech != null) oSpeech.SetPitch((OnPt + 1F)); } catch { }
                                         // CeVIOの独自パラメータ
-                                        (oSpeech as CeVIO64Controller).SetVoiceQuality(OnV2 / 1F);
+                                        (oSpeech as CeVIO64Controller).SetVoiceQuality(OnV2);
 
                                     }
 
                                     if (listd.ContainsKey("VoiceParam"))
                                     {
-                                        Dictionary<string, object> VoiceParam = new Dictionary<string, object>();
-
-                                        VoiceParam = JsonConvert.DeserializeObject<Dictionary<string, object>>(listd["VoiceParam"].ToString());
+                                        Dictionary<string, object> VoiceParam = JsonConvert.DeserializeObject<Dictionary<string, object>>(listd["VoiceParam"].ToString());
 
                                         if (oSpeech.GetType() == typeof(CeVIOAIController))
                                         {
@@ -399,9 +397,7 @@ namespace PlayEngine
                                     else
                                     if (listd.ContainsKey("VoiceParam"))
                                     {
-                                        Dictionary<string, object> VoiceParam = new Dictionary<string, object>();
-
-                                        VoiceParam = JsonConvert.DeserializeObject<Dictionary<string, object>>(listd["VoiceParam"].ToString());
+                                        Dictionary<string, object> VoiceParam = JsonConvert.DeserializeObject<Dictionary<string, object>>(listd["VoiceParam"].ToString());
                                         if (oSpeech.GetType() == typeof(CoeFontController))
                                         {
                                             System.Console.WriteLine("CoeFont独自設定開始：");
@@ -525,10 +521,8 @@ namespace PlayEngine
                                                     reader = new WaveFormatConversionStream(new WaveFormat(reader.WaveFormat.SampleRate, 16, reader.WaveFormat.Channels), reader);
                                                 }
 
-                                                BlockAlignReductionStream conv = null;
-
                                                 var waveStream = new WaveChannel32(reader);
-                                                conv = new BlockAlignReductionStream(waveStream);
+                                                BlockAlignReductionStream conv = new BlockAlignReductionStream(waveStream);
                                                 using (DirectSoundOut output = new DirectSoundOut(devID))
                                                 {
                                                     output.Init(new WaveChannel32(conv));
