@@ -93,8 +93,8 @@ namespace PlayEngine
             Dictionary<String, ISpeechController> EngineConnect = new Dictionary<String, ISpeechController>();
             ISpeechController oSpeech = null;
             string getoneM = (args.Length > 0) ? args[0] : "";
-            string oSpeechString = "";
-            string oSpeechStringA = "";
+            string oSpeechEngine = "";
+            string oSpeechVoice = "";
 
             netclient = new HttpClient();
             netclient.DefaultRequestHeaders.ExpectContinue = false;
@@ -169,9 +169,9 @@ namespace PlayEngine
                 aTimer.Elapsed += delegate (object sender, ElapsedEventArgs e)
                 {
                     System.Diagnostics.Process[] ykrHelper = System.Diagnostics.Process.GetProcessesByName("Yukarinette");
-                    System.Diagnostics.Process[] ysrHelper = System.Diagnostics.Process.GetProcessesByName("YNC_Neo");
+                    System.Diagnostics.Process[] yncHelper = System.Diagnostics.Process.GetProcessesByName("YNC_Neo");
                     System.Diagnostics.Process[] twiHelper = System.Diagnostics.Process.GetProcessesByName("TwiChaDash");
-                    if (ykrHelper.Length == 0 && ysrHelper.Length == 0 && twiHelper.Length == 0)
+                    if (ykrHelper.Length == 0 && yncHelper.Length == 0 && twiHelper.Length == 0)
                     {
                         System.Console.WriteLine("監視対象が終了しました。タスクも終了します");
                         stopThread = true;
@@ -241,20 +241,20 @@ namespace PlayEngine
                             float OnPt = 1.0F;
                             float OnAt = 1.0F;
                             float OnVl = 1.0F;
-                            float OnV2 = 1.0F;
+                            float OnQl = 1.0F;
 
                             bool BinNoSettings = (bool)listd["NoSettings"];
                             float.TryParse(listd["Speed"].ToString(), out OnSp);
                             float.TryParse(listd["Pitch"].ToString(), out OnPt);
                             float.TryParse(listd["Accent"].ToString(), out OnAt);
                             float.TryParse(listd["Volume"].ToString(), out OnVl);
-                            if (listd.ContainsKey("Quality")) float.TryParse(listd["Quality"].ToString(), out OnV2);
+                            if (listd.ContainsKey("Quality")) float.TryParse(listd["Quality"].ToString(), out OnQl);
 
                             string oText = (string)listd["Text"];
                             oSp[1] = (string)listd["Engine1"];
                             oSp[0] = (string)listd["Engine2"];
 
-                            if (oSpeech == null || oSp[0] != oSpeechString || oSp[1] != oSpeechStringA)
+                            if (oSpeech == null || oSp[0] != oSpeechEngine || oSp[1] != oSpeechVoice)
                             {
                                 System.Console.WriteLine($"エンジンの切り替えを行います {oSp[0]}/{oSp[1]}");
                                 if (EngineConnect.ContainsKey(oSp[1] + "/" + oSp[0]))
@@ -279,8 +279,8 @@ namespace PlayEngine
                                     }
                                     EngineConnect[oSp[1] + "/" + oSp[0]] = oSpeech;
                                 }
-                                oSpeechString = oSp[0];
-                                oSpeechStringA = oSp[1];
+                                oSpeechEngine = oSp[0];
+                                oSpeechVoice = oSp[1];
                             }
 
                             if (oSpeech != null)
@@ -334,21 +334,21 @@ namespace PlayEngine
                                     {
                                         try { if (oSpeech != null) oSpeech.SetPitch((OnPt + 1F)); } catch { }
                                         // CeVIOの独自パラメータ
-                                        (oSpeech as CeVIOAIController).SetVoiceQuality(OnV2);
+                                        (oSpeech as CeVIOAIController).SetVoiceQuality(OnQl);
 
                                     }
                                     if (oSpeech.GetType() == typeof(CeVIOController))
                                     {
                                         try { if (oSpeech != null) oSpeech.SetPitch((OnPt + 1F)); } catch { }
                                         // CeVIOの独自パラメータ
-                                        (oSpeech as CeVIOController).SetVoiceQuality(OnV2);
+                                        (oSpeech as CeVIOController).SetVoiceQuality(OnQl);
 
                                     }
                                     if (oSpeech.GetType() == typeof(CeVIO64Controller))
                                     {
                                         try { if (oSpeech != null) oSpeech.SetPitch((OnPt + 1F)); } catch { }
                                         // CeVIOの独自パラメータ
-                                        (oSpeech as CeVIO64Controller).SetVoiceQuality(OnV2);
+                                        (oSpeech as CeVIO64Controller).SetVoiceQuality(OnQl);
 
                                     }
 
